@@ -517,7 +517,7 @@ namespace ShellIcons
             // extensions, which all start with a dot.
             aDict.Add("Folder", shinfo.iIcon.ToInt32());
 
-            SHGetFileInfo("Folder", 0, ref shinfo, Marshal.SizeOf(shinfo), (uint)(SHGetFileInfoConstants.SHGFI_SYSICONINDEX | SHGetFileInfoConstants.SHGFI_USEFILEATTRIBUTES | SHGetFileInfoConstants.SHGFI_OPENICON));
+            SHGetFileInfo("Folder", (uint)SHGetFileInfoConstants.FILE_ATTRIBUTE_DIRECTORY, ref shinfo, Marshal.SizeOf(shinfo), (uint)(SHGetFileInfoConstants.SHGFI_SYSICONINDEX | SHGetFileInfoConstants.SHGFI_USEFILEATTRIBUTES | SHGetFileInfoConstants.SHGFI_OPENICON));
             aDict.Add("FolderOpen", shinfo.iIcon.ToInt32());
 
             // shinfo is reused; each call overwrites iIcon, the only field read.
