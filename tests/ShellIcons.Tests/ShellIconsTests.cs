@@ -140,8 +140,8 @@ namespace ShellIcons.Tests
         [Fact]
         public void GetIcoReadsAnImageFileAndThrowsOnOtherFiles()
         {
-            string png = Path.GetTempFileName() + ".png";
             string text = Path.GetTempFileName();
+            string png = Path.ChangeExtension(text, ".png");
             try
             {
                 using (var bitmap = new Bitmap(24, 20))
