@@ -10,8 +10,6 @@ namespace ShellInfo
     /// </summary>
     internal static class Program
     {
-        private const uint FILE_ATTRIBUTE_DIRECTORY = 0x10;
-
         private static int Main(string[] args)
         {
             if (args.Length == 0)
@@ -24,7 +22,7 @@ namespace ShellInfo
             shell.GetImListHandle();
             foreach (string path in args)
             {
-                uint attributes = Directory.Exists(path) ? FILE_ATTRIBUTE_DIRECTORY : 0;
+                uint attributes = Directory.Exists(path) ? (uint)ShellIcons.ShellIcons.SHGetFileInfoConstants.FILE_ATTRIBUTE_DIRECTORY : 0;
                 int index = shell.IconIndex(path, attributes, 0);
                 using (Icon icon = shell.GetIconAt(index, ShellIcons.ShellIcons.IconSize.SHIL_LARGE))
                 {

@@ -13,8 +13,8 @@ namespace ShellIcons.Tests
 {
     public class ShellIconsTests
     {
-        private const uint FILE_ATTRIBUTE_DIRECTORY = 0x10;
-        private const uint SHGFI_OPENICON = 0x2;
+        private const uint FILE_ATTRIBUTE_DIRECTORY = (uint)ShellIcons.SHGetFileInfoConstants.FILE_ATTRIBUTE_DIRECTORY;
+        private const uint SHGFI_OPENICON = (uint)ShellIcons.SHGetFileInfoConstants.SHGFI_OPENICON;
 
         [Fact]
         public void ListExtensionsListsDottedClassesRootKeysOnly()
