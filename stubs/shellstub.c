@@ -28,6 +28,7 @@ extern int GdiplusStartup(uintptr_t *token, const GdiplusStartupInput *input, vo
 extern int GdipCreateBitmapFromFile(const gunichar2 *filename, void **bitmap);
 extern int GdipCreateHICONFromBitmap(void *bitmap, void **hicon);
 extern int GdipGetImageThumbnail(void *image, unsigned width, unsigned height, void **thumb, void *callback, void *data);
+extern int GdipCloneImage(void *image, void **clone);
 extern int GdipDisposeImage(void *image);
 
 /* Same layout as the C# SHFILEINFO (ANSI strings, pointer-sized iIcon). */
@@ -183,8 +184,10 @@ int ExtractIconEx(const char *file, int index, void **large, void **small, int c
         return 0;
     if (large)
         *large = icon;
-    if (small)
-        *small = large ? icon_from_file(file, 0) : icon;
+    if (small && large)
+        GdipCloneImage(icon, small);
+    else if (small)
+        *small = icon;
     else if (!large)
         GdipDisposeImage(icon);
     return 1;
