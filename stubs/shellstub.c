@@ -138,6 +138,10 @@ intptr_t SHGetFileInfo(const char *path, uint32_t attributes, SHFILEINFO *info, 
     if (flags & SHGFI_TYPENAME) {
         char *description = g_content_type_get_description(type);
         g_strlcpy(info->szTypeName, description, sizeof info->szTypeName);
+        /* Cut at a whole character: Mono throws on a partial UTF-8 sequence. */
+        const char *end;
+        g_utf8_validate(info->szTypeName, -1, &end);
+        info->szTypeName[end - info->szTypeName] = '\0';
         g_free(description);
     }
     if (flags & SHGFI_SYSICONINDEX)
