@@ -31,10 +31,10 @@ extern int GdipGetImageThumbnail(void *image, unsigned width, unsigned height, v
 extern int GdipCloneImage(void *image, void **clone);
 extern int GdipDisposeImage(void *image);
 
-/* Same layout as the C# SHFILEINFO (ANSI strings, pointer-sized iIcon). */
+/* Same layout as the C# SHFILEINFO (ANSI strings, int iIcon). */
 typedef struct {
     void *hIcon;
-    intptr_t iIcon;
+    int iIcon;
     uint32_t dwAttributes;
     char szDisplayName[260];
     char szTypeName[80];

@@ -289,7 +289,7 @@ namespace ShellIcons
         public struct SHFILEINFO
         {
             public IntPtr hIcon;
-            public IntPtr iIcon;
+            public int iIcon;
             public uint dwAttributes;
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
             public string szDisplayName;
@@ -515,10 +515,10 @@ namespace ShellIcons
                 ref shinfo, Marshal.SizeOf(shinfo), (uint)(SHGetFileInfoConstants.SHGFI_SYSICONINDEX | SHGetFileInfoConstants.SHGFI_USEFILEATTRIBUTES));
             // Dictionary.Add throws on a repeated key. "Folder" and "FolderOpen" cannot clash with
             // extensions, which all start with a dot.
-            aDict.Add("Folder", shinfo.iIcon.ToInt32());
+            aDict.Add("Folder", shinfo.iIcon);
 
             SHGetFileInfo("Folder", (uint)SHGetFileInfoConstants.FILE_ATTRIBUTE_DIRECTORY, ref shinfo, Marshal.SizeOf(shinfo), (uint)(SHGetFileInfoConstants.SHGFI_SYSICONINDEX | SHGetFileInfoConstants.SHGFI_USEFILEATTRIBUTES | SHGetFileInfoConstants.SHGFI_OPENICON));
-            aDict.Add("FolderOpen", shinfo.iIcon.ToInt32());
+            aDict.Add("FolderOpen", shinfo.iIcon);
 
             // shinfo is reused; each call overwrites iIcon, the only field read.
             foreach (string currExt in extensionList)
@@ -526,7 +526,7 @@ namespace ShellIcons
                 SHGetFileInfo(currExt, 0, ref shinfo, Marshal.SizeOf(shinfo),
                 (uint)(SHGetFileInfoConstants.SHGFI_SYSICONINDEX | SHGetFileInfoConstants.SHGFI_USEFILEATTRIBUTES));
 
-                aDict.Add(currExt, shinfo.iIcon.ToInt32());
+                aDict.Add(currExt, shinfo.iIcon);
             }
             return aDict;
         }
@@ -581,7 +581,7 @@ namespace ShellIcons
             flags |= (uint)(SHGetFileInfoConstants.SHGFI_SYSICONINDEX | SHGetFileInfoConstants.SHGFI_USEFILEATTRIBUTES);
             SHGetFileInfo(filename, attributes, ref shinfo, Marshal.SizeOf(shinfo), flags);
             //shinfo.iIcon will keep the value,indepent on the garbage collection activities.
-            int resvalu = shinfo.iIcon.ToInt32();
+            int resvalu = shinfo.iIcon;
             return resvalu;
         }
 
@@ -737,8 +737,6 @@ namespace ShellIcons
         {
             //Returns a System.Drawing.Icon representing the icon associated with a specified window handle.
             Icon tmp = (Icon)Icon.FromHandle(pointer).Clone();
-            //释放打开的对象
-            CloseHandle(pointer);
             //free the unmanaged icon
             DestroyIcon(pointer);
 
@@ -768,8 +766,11 @@ namespace ShellIcons
             // Index 0 and count 1 take only the first icon in the file. If none is extracted, the
             // handle stays zero and Icon.FromHandle throws.
             ExtractIconEx(path, 0, ref hIconSmall, ref hIconEx, 1);
+            // Only the first handle is used; the second icon is released here.
+            DestroyIcon(hIconEx);
 
-            return GetManagedIcon(hIconSmall).ToBitmap();
+            using (Icon icon = GetManagedIcon(hIconSmall))
+                return icon.ToBitmap();
         }
 
         /*********************************************************************************
@@ -790,7 +791,7 @@ namespace ShellIcons
                 flags |= (uint)(SHGetFileInfoConstants.SHGFI_SYSICONINDEX | SHGetFileInfoConstants.SHGFI_USEFILEATTRIBUTES);
                 SHGetFileInfo(filename, attributes, ref shinfo, Marshal.SizeOf(shinfo), flags);
                 //shinfo.iIcon will keep the value,indepent on the garbage collection activities.
-                int iconIndex = shinfo.iIcon.ToInt32();
+                int iconIndex = shinfo.iIcon;
 
                 Guid iidImageList = new Guid("46EB5926-582E-4017-9FDF-E8998DAA0950");
                 IntPtr hIcon = IntPtr.Zero;
