@@ -607,8 +607,8 @@ namespace ShellIcons
             // stay unset.
             if (Environment.OSVersion.Version.Major > 5)
             {
-                hresult = SHGetImageList(4, ref iidImageList, out Jumboiml);
-                SHGetImageListHandle(4, ref iidImageList, ref JumboHandle);
+                hresult = SHGetImageList((int)IconSize.SHIL_JUMBO, ref iidImageList, out Jumboiml);
+                SHGetImageListHandle((int)IconSize.SHIL_JUMBO, ref iidImageList, ref JumboHandle);
             }
 
             // Only the last fetch's result comes back: the jumbo one on version 6 and above,
@@ -823,8 +823,8 @@ namespace ShellIcons
                         }
                         else
                         {
-                            SHGetImageList(4, ref iidImageList, out imageList);
-                            SHGetImageListHandle(4, ref iidImageList, ref imageListHandle);
+                            SHGetImageList((int)IconSize.SHIL_JUMBO, ref iidImageList, out imageList);
+                            SHGetImageListHandle((int)IconSize.SHIL_JUMBO, ref iidImageList, ref imageListHandle);
                         }
                         break;
                     case IconSize.SHIL_SYSSMALL:
