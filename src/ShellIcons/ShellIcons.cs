@@ -507,7 +507,6 @@ namespace ShellIcons
             Dictionary<string, int> aDict = new Dictionary<string, int>();
 
             SHFILEINFO shinfo = new SHFILEINFO();
-            shinfo = new SHFILEINFO();
 
             // With SHGFI_USEFILEATTRIBUTES the shell does not look at the disk. "Folder" together
             // with the directory attribute yields the generic folder icon index.
@@ -580,9 +579,7 @@ namespace ShellIcons
             // which icon is chosen.
             flags |= (uint)(SHGetFileInfoConstants.SHGFI_SYSICONINDEX | SHGetFileInfoConstants.SHGFI_USEFILEATTRIBUTES);
             SHGetFileInfo(filename, attributes, ref shinfo, Marshal.SizeOf(shinfo), flags);
-            //shinfo.iIcon will keep the value,indepent on the garbage collection activities.
-            int resvalu = shinfo.iIcon;
-            return resvalu;
+            return shinfo.iIcon;
         }
 
         public IntPtr GetImListHandle()
@@ -840,8 +837,7 @@ namespace ShellIcons
                 // null.
                 if (hIcon != IntPtr.Zero)
                 {
-                    Icon icon = GetManagedIcon(hIcon);
-                    return icon;
+                    return GetManagedIcon(hIcon);
                 }
             }
             catch (Exception ex)
