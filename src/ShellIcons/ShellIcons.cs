@@ -97,12 +97,12 @@ namespace ShellIcons
         public static extern int DestroyIcon(IntPtr hIcon);
         //End Shell apis
 
+        /// <summary>
+        /// Flags for the uFlags argument of SHGetFileInfo, combined with |. SHGFI_LARGEICON is
+        /// 0, so a large icon is what you get whenever SHGFI_SMALLICON is absent.
+        /// </summary>
         public enum SHGetFileInfoConstants : uint
         {
-            /// <summary>
-            /// Flags for the uFlags argument of SHGetFileInfo, combined with |. SHGFI_LARGEICON is
-            /// 0, so a large icon is what you get whenever SHGFI_SMALLICON is absent.
-            /// </summary>
             SHGFI_ICON = 0x100,
             SHGFI_DISPLAYNAME = 0x200,
             SHGFI_TYPENAME = 0x400,
@@ -300,17 +300,15 @@ namespace ShellIcons
         /// <summary>
         /// The GUID is the image-list interface ID; every iidImageList built in this class must use
         /// the same string.
+        /// COM calls go by vtable slot, not by name, so these methods must stay in exactly this
+        /// order, unused ones included. PreserveSig returns the HRESULT as an int instead of
+        /// throwing.
         /// </summary>
         [ComImport()]
         [Guid("46EB5926-582E-4017-9FDF-E8998DAA0950")]
         [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
         private interface IImageList
         {
-            /// <summary>
-            /// COM calls go by vtable slot, not by name, so these methods must stay in exactly this
-            /// order, unused ones included. PreserveSig returns the HRESULT as an int instead of
-            /// throwing.
-            /// </summary>
             [PreserveSig]
             int Add(IntPtr hbmImage, IntPtr hbmMask, ref int pi);
 

@@ -1,12 +1,12 @@
 namespace Win32.Shell
 {
     //Declare the Hook type
+    /// <summary>
+    /// Values match the Windows hook identifiers used by SetWindowsHookEx, so keep the numbers
+    /// unchanged.
+    /// </summary>
     public enum HookType
     {
-        /// <summary>
-        /// Values match the Windows hook identifiers used by SetWindowsHookEx, so keep the numbers
-        /// unchanged.
-        /// </summary>
         WH_JOURNALRECORD = 0,
         WH_JOURNALPLAYBACK = 1,
         WH_KEYBOARD = 2,
