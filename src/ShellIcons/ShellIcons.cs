@@ -785,7 +785,6 @@ namespace ShellIcons
                 // position in the system list.
                 flags |= (uint)(SHGetFileInfoConstants.SHGFI_SYSICONINDEX | SHGetFileInfoConstants.SHGFI_USEFILEATTRIBUTES);
                 SHGetFileInfo(filename, attributes, ref shinfo, Marshal.SizeOf(shinfo), flags);
-                //shinfo.iIcon will keep the value,indepent on the garbage collection activities.
                 int iconIndex = shinfo.iIcon;
 
                 Guid iidImageList = new Guid("46EB5926-582E-4017-9FDF-E8998DAA0950");
