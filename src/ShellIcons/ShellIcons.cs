@@ -416,7 +416,7 @@ namespace ShellIcons
             public int y;
             public int cx;
             public int cy;
-            public int xBitmap;    // x offest from the upperleft of bitmap
+            public int xBitmap;    // x offset from the upperleft of bitmap
             public int yBitmap;    // y offset from the upperleft of bitmap
             public int rgbBk;
             public int rgbFg;
