@@ -756,15 +756,15 @@ namespace ShellIcons
 
         public static Image GetIco(string path)
         {
-            IntPtr hIconEx = IntPtr.Zero;
             IntPtr hIconSmall = IntPtr.Zero;
+            IntPtr hIconLarge = IntPtr.Zero;
             // Index 0 and count 1 take only the first icon in the file. If none is extracted, the
             // handle stays zero and Icon.FromHandle throws.
-            ExtractIconEx(path, 0, ref hIconSmall, ref hIconEx, 1);
-            // Only the first handle is used; the second icon is released here.
-            DestroyIcon(hIconEx);
+            ExtractIconEx(path, 0, ref hIconLarge, ref hIconSmall, 1);
+            // Only the large icon is used; the small one is released here.
+            DestroyIcon(hIconSmall);
 
-            using (Icon icon = GetManagedIcon(hIconSmall))
+            using (Icon icon = GetManagedIcon(hIconLarge))
                 return icon.ToBitmap();
         }
 
