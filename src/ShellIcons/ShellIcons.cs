@@ -481,14 +481,13 @@ namespace ShellIcons
             List<string> aList = new List<string>();
             // HKEY_CLASSES_ROOT merges machine and per-user classes. Subkey names are unique, so
             // the list never holds duplicates.
-            string[] array = Registry.ClassesRoot.GetSubKeyNames();
-            foreach (string currentElement in array)
+            foreach (string subKeyName in Registry.ClassesRoot.GetSubKeyNames())
             {
                 // Only names with a leading dot are extensions; ProgIDs and other class keys are
                 // skipped.
-                if (currentElement.StartsWith("."))
+                if (subKeyName.StartsWith("."))
                 {
-                    aList.Add(currentElement);
+                    aList.Add(subKeyName);
                 }
             }
             return aList;
